@@ -1,0 +1,15 @@
+/*
+ * Code-behind for a settings page that only loads its XAML markup.
+ */
+using System.Windows.Controls;
+
+namespace Ultimate_Email_Manager.Views.SettingsPages
+{
+    public partial class GeneralSettingsPage : Page
+    {
+        public GeneralSettingsPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
