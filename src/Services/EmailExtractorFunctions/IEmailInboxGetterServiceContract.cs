@@ -1,0 +1,8 @@
+namespace Ultimate_Email_Manager.Services.EmailExtractorFunctions
+{
+    public interface IEmailInboxGetterServiceContract
+    {
+        void ServerHasEmail(List<string> emailResult, string server);
+        void IncrementNumberOfInboxSearched();
+    }
+}

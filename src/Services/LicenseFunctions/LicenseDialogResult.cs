@@ -1,0 +1,9 @@
+namespace Ultimate_Email_Manager.Services.LicenseFunctions
+{
+    public enum LicenseDialogResult
+    {
+        Valid,
+        Invalid,
+        Cancelled
+    }
+}

@@ -1,0 +1,16 @@
+/*
+ * The Exporter screen; its view model is set as the page's DataContext.
+ */
+using System.Windows.Controls;
+
+namespace Ultimate_Email_Manager.Views.Pages
+{
+    public partial class Exporter : Page
+    {
+        public Exporter()
+        {
+            InitializeComponent();
+            DataContext = new ViewModels.ExporterViewModel();
+        }
+    }
+}

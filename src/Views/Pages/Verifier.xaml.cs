@@ -1,0 +1,16 @@
+/*
+ * The Verifier screen; its view model is set as the page's DataContext.
+ */
+using System.Windows.Controls;
+
+namespace Ultimate_Email_Manager.Views.Pages
+{
+    public partial class Verifier : Page
+    {
+        public Verifier()
+        {
+            InitializeComponent();
+            DataContext = new ViewModels.VerifierViewModel();
+        }
+    }
+}
