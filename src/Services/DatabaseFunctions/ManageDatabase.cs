@@ -47,8 +47,8 @@ internal class ManageDatabase : IDisposable
     public static ManageDatabase Instance => instance.Value;
 
     /// <summary>
-    /// The flag makes repeated calls harmless, including the call from the finalizer after an
-    /// explicit Dispose.
+    /// The flag makes repeated calls harmless. There is no finalizer: by the time one ran, the
+    /// settings connection could already be finalized, and closing it then throws.
     /// </summary>
     public void Dispose()
     {
@@ -58,11 +58,6 @@ internal class ManageDatabase : IDisposable
         disposed = true;
     }
 
-    ~ManageDatabase()
-    {
-        Dispose();
-    }
-    
     /// <summary>
     /// The increment is atomic, so concurrent inserts within this instance never receive the same
     /// id. An id is taken before the insert runs, so a failed insert leaves a gap that is never
