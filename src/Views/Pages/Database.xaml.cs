@@ -22,8 +22,6 @@ namespace Ultimate_Email_Manager.Views.Pages
         public Database()
         {
             InitializeComponent();
-            // The view model is set before LoadColumn builds bindings against it.
-            DataContext = new ViewModels.DatabaseViewModel();
             LoadColumn();
         }
 
