@@ -1,7 +1,8 @@
 /*
  * Handles application startup and the hourly background checks. Startup registers code-page
  * encodings, sets up the per-user data folder and the SQLite connection string, and creates the
- * database. It then lets the main window appear only if the licence file passes or the licence
+ * database, then moves the older single database from Documents into the shards when there is
+ * one. It then lets the main window appear only if the licence file passes or the licence
  * dialog ends with a valid result; otherwise the app shuts down. After a valid licence it checks
  * for an update, starts an hourly timer that re-checks the licence and updates, and shows the
  * window. The mainWindow field is shared by startup and the timer ticks, and both call
@@ -43,6 +44,17 @@ namespace Ultimate_Email_Manager
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
                 Initializer();        // synchronous part
+                try
+                {
+                    // The older single database in Documents, when there is one, moves into the
+                    // shards before anything reads them.
+                    await ManageDatabase.MoveOlderDatabaseToShards();
+                }
+                catch (Exception ex)
+                {
+                    // A failed move is only logged; the older database stays for the next start.
+                    ErrorLogger.LogError(ex);
+                }
                 // The window is created before the licence check so the update check has a target,
                 // but it is shown only after the licence passes.
                 mainWindow = new MainWindow();

@@ -372,6 +372,28 @@ internal class ManageDatabase : IDisposable
     }
 
     /// <summary>
+    /// Startup's move of the older Documents database, when it exists: the shards first get the old
+    /// columns they lack, then the rows move, and the old folder is deleted only when the move did
+    /// not throw.
+    /// </summary>
+    public static async Task MoveOlderDatabaseToShards()
+    {
+        var oldDbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Ultimate Email Manager", "email_database.db");
+        if (!File.Exists(oldDbPath))
+            return;
+
+        using (var oldConn = new SQLiteConnection($"Data Source={oldDbPath};Version=3;Pooling=false;"))
+        {
+            oldConn.Open();
+            foreach (var column in GetColumnNames(oldConn, "Email_Data"))
+                CreateColumn(column);
+        }
+
+        await MoveToShardedDatabasesAction();
+        await DeleteFolderWithRetry();
+    }
+
+    /// <summary>
     /// Copies every row and every column, including the old Email_Id, from the older database into
     /// the shard chosen for each address. Each target shard must already have all of the old
     /// columns. A missing old file is only logged, and the method then returns normally.
