@@ -16,6 +16,8 @@ namespace EmailManager.Tests
 
         public TestDatabase()
         {
+            // As App's startup does first: ExcelDataReader needs the code-page encodings.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             Directory.CreateDirectory(Folder);
             StorageFolder.AppdataFolder = Folder;
             DatabaseConnection.FirstConnectionString = $"Data Source={Path.Combine(Folder, "email_database_1.db")};Version=3;Pooling=True;";

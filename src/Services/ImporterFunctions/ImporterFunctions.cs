@@ -16,7 +16,6 @@ using ExcelDataReader;
 using Newtonsoft.Json;
 using System.Data;
 using System.Globalization;
-using System.Text;
 using Ultimate_Email_Manager.Services.DatabaseFunctions;
 using Ultimate_Email_Manager.Services.GeneralFunctions;
 
@@ -30,15 +29,6 @@ namespace Ultimate_Email_Manager.Services.ImporterFunctions
         /// increments.
         /// </summary>
         private readonly object reportLock = new();
-
-        /// <summary>
-        /// ExcelDataReader needs the code-page encodings, which .NET only offers once registered;
-        /// ImporterViewModel builds this class before it reads any workbook's headers.
-        /// </summary>
-        static ImporterFunctions()
-        {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
 
         public ImporterFunctions(IImporterServiceContract contract)
         {
