@@ -79,10 +79,6 @@ namespace Ultimate_Email_Manager.ViewModels
         string saveFolderLocation;
 
         /// <summary>
-        /// A dialog instance kept across AddServer calls; it is created only the first time.
-        /// </summary>
-        private AccountExtractorServer imapServer;
-        /// <summary>
         /// Holds the account list from the last add-server dialog the user confirmed with OK.
         /// </summary>
         List<AccountModel> inMemoryServerSettingModels = [];
@@ -421,9 +417,6 @@ namespace Ultimate_Email_Manager.ViewModels
                     // Copy the new server configuration to the in-memory collection
                     inMemoryServerSettingModels = dialog.InMemoryServerSettingModels;
                 }
-
-                this.imapServer ??= new AccountExtractorServer();
-                this.imapServer.ShowDialog();
 
                 // An empty list leaves the current accounts unchanged.
                 if (inMemoryServerSettingModels.Count > 0)

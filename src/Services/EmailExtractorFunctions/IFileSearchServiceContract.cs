@@ -1,3 +1,7 @@
+/*
+ * What SearchFileService needs from its caller: a callback for each file's addresses and one for
+ * each file searched.
+ */
 namespace Ultimate_Email_Manager.Services.EmailExtractorFunctions
 {
     public interface IFileSearchServiceContract

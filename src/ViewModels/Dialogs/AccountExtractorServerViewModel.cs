@@ -76,7 +76,7 @@ namespace Ultimate_Email_Manager.ViewModels.Dialogs
                 // change it; the AccountModel objects themselves are the same instances the grid
                 // edited.
                 InMemoryServerSettingModels = [.. ServerSettingModels];
-                window.Close();
+                window.DialogResult = true;
             }
             catch (Exception ex)
             {
