@@ -10,6 +10,7 @@ namespace Ultimate_Email_Manager.Views.Pages
         public Sorter()
         {
             InitializeComponent();
+            DataContext = new ViewModels.SorterViewModel();
         }
     }
 }
