@@ -121,9 +121,9 @@ namespace EmailManager.Tests
             var timer = new TimerService(screen);
             timer.StartTimer();
             await Task.Delay(2300);
+            timer.ToggleTimer();
             Assert.Equal("2 seconds", screen.ProcessTime);
 
-            timer.ToggleTimer();
             await Task.Delay(1500);
             Assert.Equal("2 seconds", screen.ProcessTime);
 
