@@ -119,7 +119,8 @@ elif [ $dovecot_changed = 1 ]; then
   doveadm reload
 fi
 
-# --- postfix ---
+# --- postfix (after dovecot's auth socket is there: smtpd without it offers no AUTH) ---
+for _ in $(seq 40); do [ -S /var/spool/postfix/private/auth ] && break; sleep 0.25; done
 before=$(postconf -n; postconf -M)
 postconf -e \
   "myhostname = $DOMAIN" \
