@@ -45,12 +45,9 @@ case "$(dovecot --version)" in
 esac
 
 # "localhost" (the MX host) must reach the servers whichever address it resolves to: they listen
-# on ::1 too when it exists. DnsClient gives the MX host as "localhost." and glibc finds that name
-# in /etc/hosts only when it is written so.
+# on ::1 too when it exists.
 listen=127.0.0.1; protocols=ipv4
 if grep -qs '^0\{31\}1 ' /proc/net/if_inet6; then listen="127.0.0.1, ::1"; protocols=all; fi
-grep -qE '^127\.0\.0\.1[[:space:]](.*[[:space:]])?localhost\.([[:space:]]|$)' /etc/hosts \
-  || echo "127.0.0.1 localhost." >>/etc/hosts
 
 # --- users: system users with home dirs for postfix's local delivery ---
 passwd_lines=""
