@@ -10,6 +10,7 @@ using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
 using MimeKit;
+using Ultimate_Email_Manager.Services.DatabaseFunctions;
 using Ultimate_Email_Manager.Services.EmailExtractorFunctions;
 
 namespace EmailManager.Tests
@@ -49,7 +50,7 @@ namespace EmailManager.Tests
         {
             var folder = Directory.CreateTempSubdirectory("extractor-").FullName;
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "ann@x.com, bo@y.org; again ANN@x.com and ann@x.com");
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "ann@x.com, bo@y.org; again ANN@x.com and ann@x.com, not a@b..com or x@-y.com");
             File.WriteAllText(Path.Combine(folder, "sub", "b.csv"), "name,email\nAnn,ann@x.com");
             File.WriteAllText(Path.Combine(folder, "sub", "none.txt"), "no address here");
             return folder;
@@ -66,6 +67,23 @@ namespace EmailManager.Tests
             Assert.Equal(new[] { ("ann@x.com", a), ("ann@x.com", b), ("bo@y.org", a) }, contract.Found.Order());
             Assert.Equal(3, contract.Searched);
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void StoringAReportedAddressAgain_KeepsItsRow_AndTheNextAddressIsStored()
+        {
+            using var db = new TestDatabase();
+            var helper = new SaveToDatabaseHelper();
+            helper.InsertIntoExtractorData("ann@x.com", 3, "b.csv");
+            var stored = SelectFromDatabase.SelectEmailsForDatabase(10, 1).Rows[0].ItemArray;
+
+            // As the website screen reports an address the folder search stored before it.
+            helper.InsertIntoExtractorData("ann@x.com", 2, "http://127.0.0.1/", 1);
+            helper.InsertIntoExtractorData("bob@x.com", 3, "a.txt");
+
+            var rows = SelectFromDatabase.SelectEmailsForDatabase(10, 1).Rows;
+            Assert.Equal(stored, rows[0].ItemArray);
+            Assert.Equal("bob@x.com", rows[1]["Email"]);
         }
 
         [Fact]

@@ -4,6 +4,7 @@
  * counter, so none is asserted.
  */
 using System.Data;
+using System.Data.SQLite;
 using System.IO.Compression;
 using Ultimate_Email_Manager.Services.DatabaseFunctions;
 using Ultimate_Email_Manager.Services.ImporterFunctions;
@@ -55,6 +56,27 @@ namespace EmailManager.Tests
             Assert.Equal(("vip", "fair"), (Stored("new@example.com")["Email_Tag"], Stored("new@example.com")["Source"]));
             Assert.Equal(("club", "web"), (Stored("old@example.com")["Email_Tag"], Stored("old@example.com")["Source"]));
             Assert.Equal(2, SelectFromDatabase.SelectEmailsForDatabase(100, 1).Rows.Count);
+        }
+
+        [Fact]
+        public async Task SameAddressOnManyRows_CountsEveryRow_NewOnce_AndLogsNothing()
+        {
+            using var db = new TestDatabase();
+            var path = Path.Combine(db.Folder, "list.csv");
+            File.WriteAllLines(path, ["Email,Email_Tag", .. Enumerable.Range(0, 10).Select(i => $"same@example.com,t{i}")]);
+            // A writer holding the address's shard keeps the rows' inserts waiting, so rows that
+            // ran at once would all find the address missing and insert it.
+            using var writer = new SQLiteConnection($"Data Source={Path.Combine(db.Folder, CreateDatabase.GetShardDatabaseName("same@example.com"))};Version=3;Pooling=false;");
+            writer.Open();
+            var hold = writer.BeginTransaction();
+            _ = Task.Delay(500).ContinueWith(_ => hold.Rollback());
+
+            var recorder = await Import((f, list) => f.PrepareTextFile(new() { ["Email"] = "Email", ["Email_Tag"] = "Email_Tag" }, path, list, true, CancellationToken.None), 10, null);
+
+            Assert.Equal((10, 0), (recorder.Imported, recorder.Bad));
+            Assert.Equal(["same@example.com"], recorder.New);
+            Assert.StartsWith("t", (string)Stored("same@example.com")["Email_Tag"]);
+            Assert.False(File.Exists(Path.Combine(db.Folder, "error_log.txt")));
         }
 
         [Fact]

@@ -3,6 +3,7 @@
  * check compares the version document a server on 127.0.0.1 serves with the program's version, and
  * an older Documents database moves into the shards (its folder goes only after a successful move).
  */
+using System.Data;
 using System.Data.SQLite;
 using System.Net;
 using System.Net.Sockets;
@@ -58,6 +59,22 @@ namespace EmailManager.Tests
             Assert.Equal((7L, "ann@example.com", "first"), ((long)rows[0]["Email_Id"], (string)rows[0]["Email"], (string)rows[0]["Old_Note"]));
             Assert.Equal((12L, "bob@example.org", "second"), ((long)rows[1]["Email_Id"], (string)rows[1]["Email"], (string)rows[1]["Old_Note"]));
             Assert.False(Directory.Exists(old.Folder));
+        }
+
+        [Fact]
+        public async Task AddressesStoredAfterTheMoveGetIdsAboveTheMovedOnes()
+        {
+            using var db = new TestDatabase();
+            using var old = new OlderDatabase(db.Folder, "Old_Note");
+            await ManageDatabase.MoveOlderDatabaseToShards();
+
+            // At startup the shared ManageDatabase is first built after the move.
+            var manage = new ManageDatabase();
+            for (int i = 0; i < 24; i++)
+                Assert.True(manage.InsertNewEmailOnly($"new{i}@example.net", new()));
+
+            var ids = SelectFromDatabase.SelectEmailsForDatabase(100, 1).Rows.Cast<DataRow>().Select(row => (long)row["Email_Id"]);
+            Assert.Equal([7, 12, .. Enumerable.Range(13, 24).Select(id => (long)id)], ids);
         }
 
         [Fact]

@@ -25,8 +25,8 @@ internal class ManageDatabase : IDisposable
     private readonly SQLiteConnection settingConnection;
     private bool disposed = false;
     /// <summary>
-    /// Holds the last id handed out. For example, if the shards hold 10 rows in total, the first
-    /// new address gets id 11.
+    /// Holds the last id handed out. For example, if the highest Email_Id in the shards is 10, the
+    /// first new address gets id 11.
     /// </summary>
     private int nextUserId = 0; // Declare the variable
 
@@ -40,8 +40,8 @@ internal class ManageDatabase : IDisposable
         using var syncCmd = new SQLiteCommand("PRAGMA synchronous=NORMAL;", settingConnection);
         syncCmd.ExecuteNonQuery();
 
-        // Opens every shard file, so the first access to Instance pays for a full count.
-        nextUserId = GetRowCountOfTable(); // Initialize with the row count
+        // Opens every shard file, so the first access to Instance pays for a full scan.
+        nextUserId = GetHighestEmailId(); // Initialize with the highest id in use
     }
 
     public static ManageDatabase Instance => instance.Value;
@@ -221,6 +221,28 @@ internal class ManageDatabase : IDisposable
     }
 
     /// <summary>
+    /// Ids moved from an older database keep their gaps, so the row count can be lower than an id
+    /// already in use; the highest id over all shards is not. A missing shard adds nothing.
+    /// </summary>
+    private static int GetHighestEmailId()
+    {
+        int highest = 0;
+        for (int i = 1; i <= StorageFolder.TotalDatabaseShard; i++)
+        {
+            string shardPath = Path.Combine(StorageFolder.AppdataFolder, $"email_database_{i}.db");
+            if (!File.Exists(shardPath))
+                continue;
+
+            using var conn = new SQLiteConnection($"Data Source={shardPath};Version=3;Pooling=True;");
+            conn.Open();
+            using var cmd = new SQLiteCommand("SELECT IFNULL(MAX(Email_Id), 0) FROM Email_Data", conn);
+            highest = Math.Max(highest, Convert.ToInt32(cmd.ExecuteScalar()));
+        }
+
+        return highest;
+    }
+
+    /// <summary>
     /// The match ignores case, in line with SQLite treating column names without regard to case.
     /// </summary>
     private static bool ColumnExists(string tableName, string columnName, SQLiteConnection conn)
@@ -291,8 +313,9 @@ internal class ManageDatabase : IDisposable
 
     /// <summary>
     /// Inserts one row containing the four fixed columns plus the given extra columns, inside a
-    /// transaction. It returns true only when the row was written. Validation happens before an id
-    /// is drawn, so rejected input does not consume an id.
+    /// transaction. It returns true only when the row was written, and false, without drawing an id,
+    /// when the address is already in its shard. Validation happens before an id is drawn, so
+    /// rejected input does not consume an id.
     /// </summary>
     public bool InsertNewEmailOnly(string email, Dictionary<string, string> columnAndValue, string? customTag = null)
     {
@@ -302,9 +325,6 @@ internal class ManageDatabase : IDisposable
         if (columnAndValue != null && columnAndValue.Keys.Any(k => !IsValidColumnName(k)))
             throw new ArgumentException("Invalid column name.", nameof(columnAndValue));
 
-        // Obtain a globally unique Email_Id.
-        int globalEmailId = GetNextGlobalEmailId();
-
         var nextShardDatabaseName = CreateDatabase.GetShardDatabaseName(email);
         var shardDatabasePath = Path.Combine(StorageFolder.AppdataFolder, nextShardDatabaseName);
 
@@ -312,6 +332,12 @@ internal class ManageDatabase : IDisposable
         var connectionString = $"Data Source={shardDatabasePath};Version=3;Pooling=True;";
         using var conn = new SQLiteConnection(connectionString);
         conn.Open();
+
+        if (EmailExists(email, conn))
+            return false;
+
+        // Obtain a globally unique Email_Id.
+        int globalEmailId = GetNextGlobalEmailId();
 
         using var transaction = conn.BeginTransaction();
         {

@@ -7,6 +7,7 @@
  */
 using System.Text.RegularExpressions;
 using Ultimate_Email_Manager.Services.GeneralFunctions;
+using Ultimate_Email_Manager.Services.QueryFunctions;
 
 namespace Ultimate_Email_Manager.Services.EmailExtractorFunctions
 {
@@ -22,10 +23,11 @@ namespace Ultimate_Email_Manager.Services.EmailExtractorFunctions
         }
 
         /// <summary>
-        /// Each address once, whatever its case, in the order of its first appearance.
+        /// Each address once, whatever its case, in the order of its first appearance. A match that
+        /// storage would refuse, such as a@b..com, is left out.
         /// </summary>
         internal static List<string> FindEmails(string text) =>
-            EmailRegex.Matches(text).Select(match => match.Value).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            EmailRegex.Matches(text).Select(match => match.Value).Where(EmailService.IsEmailValid).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         /// <summary>
         /// A file that cannot be read is logged and still counted, so a folder search goes on.

@@ -5,15 +5,17 @@
  * column -> value and put it in the shared list; the first line is skipped when it is a header, and
  * imported like any other row when it is not (the mapped names are then found by their position
  * in that line). ImportToDbWithSemaphoreAsync writes every row through
- * ManageDatabase.InsertOrUpdateEmail, at most maxParallel rows at once, with the row's Email_Tag
- * value as tag or else the tag typed at the prompt. It reports each imported row, bad address and
- * new address to the contract, waits while PauseImport is set, and throws
- * OperationCanceledException when the token is cancelled; OnImportCompleted ends a full run.
+ * ManageDatabase.InsertOrUpdateEmail, at most maxParallel rows at once and never two rows with the
+ * same address at once, with the row's Email_Tag value as tag or else the tag typed at the prompt.
+ * It reports each imported row, bad address and new address to the contract, waits while
+ * PauseImport is set, and throws OperationCanceledException when the token is cancelled;
+ * OnImportCompleted ends a full run.
  */
 using CsvHelper;
 using CsvHelper.Configuration;
 using ExcelDataReader;
 using Newtonsoft.Json;
+using System.Collections.Concurrent;
 using System.Data;
 using System.Globalization;
 using Ultimate_Email_Manager.Services.DatabaseFunctions;
@@ -29,6 +31,11 @@ namespace Ultimate_Email_Manager.Services.ImporterFunctions
         /// increments.
         /// </summary>
         private readonly object reportLock = new();
+        /// <summary>
+        /// One gate per address: InsertOrUpdateEmail checks and then inserts, so two rows with the
+        /// same address must not run at once.
+        /// </summary>
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> addressLocks = new();
 
         public ImporterFunctions(IImporterServiceContract contract)
         {
@@ -80,6 +87,7 @@ namespace Ultimate_Email_Manager.Services.ImporterFunctions
             {
                 // Rows already started finish before the method returns or throws.
                 await Task.WhenAll(tasks);
+                addressLocks.Clear();
             }
 
             contract.OnImportCompleted();
@@ -130,7 +138,18 @@ namespace Ultimate_Email_Manager.Services.ImporterFunctions
                 columnAndValue.Remove("Email", out var email);
                 var tag = columnAndValue.TryGetValue("Email_Tag", out var rowTag) ? rowTag : customTag;
 
-                var isNew = await ManageDatabase.Instance.InsertOrUpdateEmail(email, columnAndValue, tag);
+                var addressLock = addressLocks.GetOrAdd(email ?? string.Empty, _ => new SemaphoreSlim(1));
+                await addressLock.WaitAsync();
+                bool isNew;
+                try
+                {
+                    isNew = await ManageDatabase.Instance.InsertOrUpdateEmail(email, columnAndValue, tag);
+                }
+                finally
+                {
+                    addressLock.Release();
+                }
+
                 lock (reportLock)
                 {
                     contract.IncrementNumberOfEmailImported();
