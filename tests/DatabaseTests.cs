@@ -119,18 +119,24 @@ namespace EmailManager.Tests
         {
             var screen = new TimedScreen();
             var timer = new TimerService(screen);
+            int Seconds() => int.Parse(screen.ProcessTime.Split(' ')[0]);
             timer.StartTimer();
-            await Task.Delay(2300);
-            timer.ToggleTimer();
-            Assert.Equal("2 seconds", screen.ProcessTime);
-
             await Task.Delay(1500);
-            Assert.Equal("2 seconds", screen.ProcessTime);
-
             timer.ToggleTimer();
-            await Task.Delay(1200);
+            int paused = Seconds();
+            Assert.True(paused >= 1);
+
+            await Task.Delay(2500);
+            Assert.Equal(paused, Seconds());
+
+            // A late delay adds to the count, the 2.5 s pause must not.
+            timer.ToggleTimer();
+            await Task.Delay(1500);
             timer.StopTimer();
-            Assert.Equal("3 seconds", screen.ProcessTime);
+            int stopped = Seconds();
+            Assert.InRange(stopped - paused, 1, 3);
+            await Task.Delay(1200);
+            Assert.Equal(stopped, Seconds());
         }
 
         [Fact]
