@@ -224,23 +224,9 @@ internal class ManageDatabase : IDisposable
     /// Ids moved from an older database keep their gaps, so the row count can be lower than an id
     /// already in use; the highest id over all shards is not. A missing shard adds nothing.
     /// </summary>
-    private static int GetHighestEmailId()
-    {
-        int highest = 0;
-        for (int i = 1; i <= StorageFolder.TotalDatabaseShard; i++)
-        {
-            string shardPath = Path.Combine(StorageFolder.AppdataFolder, $"email_database_{i}.db");
-            if (!File.Exists(shardPath))
-                continue;
-
-            using var conn = new SQLiteConnection($"Data Source={shardPath};Version=3;Pooling=True;");
-            conn.Open();
-            using var cmd = new SQLiteCommand("SELECT IFNULL(MAX(Email_Id), 0) FROM Email_Data", conn);
-            highest = Math.Max(highest, Convert.ToInt32(cmd.ExecuteScalar()));
-        }
-
-        return highest;
-    }
+    private static int GetHighestEmailId() =>
+        SelectFromDatabase.QueryShards("SELECT IFNULL(MAX(Email_Id), 0) AS Highest FROM Email_Data", _ => { })
+            .AsEnumerable().Select(row => Convert.ToInt32(row["Highest"])).DefaultIfEmpty(0).Max();
 
     /// <summary>
     /// The match ignores case, in line with SQLite treating column names without regard to case.

@@ -87,7 +87,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         /// <summary>
         /// Runs the statement on every shard that exists and merges the rows in Email_Id order.
         /// </summary>
-        private static DataTable QueryShards(string sql, Action<SQLiteCommand> addParameters)
+        internal static DataTable QueryShards(string sql, Action<SQLiteCommand> addParameters)
         {
             var result = new DataTable();
             for (var i = 1; i <= StorageFolder.TotalDatabaseShard; i++)
