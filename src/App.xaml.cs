@@ -34,7 +34,7 @@ namespace Ultimate_Email_Manager
 
         /// <summary>
         /// Any exception from the steps below, including the one Initializer rethrows, is logged
-        /// here, and the rest of startup is skipped.
+        /// here, and the app shuts down, since no window is left to close it.
         /// </summary>
         private async void Application_Startup(object sender, StartupEventArgs e)
         {
@@ -77,6 +77,7 @@ namespace Ultimate_Email_Manager
             catch (Exception ex)
             {
                 ErrorLogger.LogError(ex);
+                Shutdown();
             }
         }
 

@@ -44,16 +44,17 @@ namespace EmailManager.Tests
         {
             using var db = new TestDatabase();
             ManageDatabase.CreateColumn("Source");
+            ManageDatabase.CreateColumn("Order"); // a keyword, usable only as a quoted name
             await ManageDatabase.Instance.InsertOrUpdateEmail("old@example.com", null, "first");
             var path = Path.Combine(db.Folder, "list.csv");
             File.WriteAllText(path, "Name,Mail,Group,From\nAnn,new@example.com,vip,fair\nBob,old@example.com,club,web\nCy,not-an-address,vip,web\n");
-            var mappings = new Dictionary<string, string> { ["Mail"] = "Email", ["Group"] = "Email_Tag", ["From"] = "Source" };
+            var mappings = new Dictionary<string, string> { ["Mail"] = "Email", ["Group"] = "Email_Tag", ["From"] = "Source", ["Name"] = "Order" };
 
             var recorder = await Import((f, list) => f.PrepareTextFile(mappings, path, list, true, CancellationToken.None), 3, "prompt");
 
             Assert.Equal((2, 1), (recorder.Imported, recorder.Bad));
             Assert.Equal(["new@example.com"], recorder.New);
-            Assert.Equal(("vip", "fair"), (Stored("new@example.com")["Email_Tag"], Stored("new@example.com")["Source"]));
+            Assert.Equal(("vip", "fair", "Ann"), (Stored("new@example.com")["Email_Tag"], Stored("new@example.com")["Source"], Stored("new@example.com")["Order"]));
             Assert.Equal(("club", "web"), (Stored("old@example.com")["Email_Tag"], Stored("old@example.com")["Source"]));
             Assert.Equal(2, SelectFromDatabase.SelectEmailsForDatabase(100, 1).Rows.Count);
         }

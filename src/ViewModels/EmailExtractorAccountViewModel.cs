@@ -311,6 +311,9 @@ namespace Ultimate_Email_Manager.ViewModels
                 cancellationTokenSource = null;
                 // The source was just set to null, so a stop request arriving now does nothing.
                 Searching = false;
+                // A stop during a pause also ends the pause, so the next run starts unpaused.
+                PauseSearch = false;
+                StopSearch = false;
                 timerService.StopTimer();
                 NotifyAppButton();
             }

@@ -123,8 +123,8 @@ public partial class EmailExtractorFileViewModel : ObservableObject, IFileSearch
     #region All Commands
 
     /// <summary>
-    /// The search services are called directly rather than awaited, so the completion message
-    /// appears only after they return.
+    /// The search runs on a worker task and is awaited, so the window stays responsive and Pause
+    /// and Stop can be clicked; the completion message appears only after it returns.
     /// </summary>
     public async Task StartSearchAsync()
     {
@@ -146,19 +146,18 @@ public partial class EmailExtractorFileViewModel : ObservableObject, IFileSearch
             NotifyAppButton();
             if (File.Exists(FileOrFolderLocation))
             {
-                searchFileService.SearchEmailsInFile(FileOrFolderLocation, token);
+                await Task.Run(() => searchFileService.SearchEmailsInFile(FileOrFolderLocation, token), token);
             }
             else if (Directory.Exists(FileOrFolderLocation))
             {
-                searchFileService.SearchEmailsInFolder(FileOrFolderLocation, token);
+                await Task.Run(() => searchFileService.SearchEmailsInFolder(FileOrFolderLocation, token), token);
             }
             else
             {
                 CustomDialogService.ShowMessage("Invalid file or folder location.");
+                return;
             }
 
-            // This message is also shown after the invalid-location message, because that branch
-            // does not return.
             CustomDialogService.ShowMessage("Searching Complete");
         }
         catch (OperationCanceledException)
@@ -173,6 +172,9 @@ public partial class EmailExtractorFileViewModel : ObservableObject, IFileSearch
         {
             cancellationTokenSource?.Dispose();
             cancellationTokenSource = null;
+            // A stop during a pause also ends the pause, so the next run starts unpaused.
+            PauseSearch = false;
+            StopSearch = false;
             Searching = false;
             timerService.StopTimer();
             NotifyAppButton();
@@ -267,11 +269,11 @@ public partial class EmailExtractorFileViewModel : ObservableObject, IFileSearch
 
     private void FileSelector()
     {
-        FileOrFolderLocation = fileAndFolderService.AllFileSelector();
-        // After an empty or cancelled selection the location stays empty, so CanStart returns
-        // false, and both labels keep their old text.
-        if (string.IsNullOrWhiteSpace(FileOrFolderLocation)) return;
+        var location = fileAndFolderService.AllFileSelector();
+        // An empty or cancelled selection keeps the earlier location and both labels.
+        if (string.IsNullOrWhiteSpace(location)) return;
 
+        FileOrFolderLocation = location;
         // The folder label is reset so the view shows only one active selection at a time.
         FileName = FileOrFolderLocation;
         FolderName = "Select a folder";
@@ -280,9 +282,10 @@ public partial class EmailExtractorFileViewModel : ObservableObject, IFileSearch
 
     private void FolderSelector()
     {
-        FileOrFolderLocation = fileAndFolderService.AllFolderSelector();
-        if (string.IsNullOrWhiteSpace(FileOrFolderLocation)) return;
+        var location = fileAndFolderService.AllFolderSelector();
+        if (string.IsNullOrWhiteSpace(location)) return;
 
+        FileOrFolderLocation = location;
         FolderName = FileOrFolderLocation;
         FileName = "Select a file";
         NotifyAppButton();

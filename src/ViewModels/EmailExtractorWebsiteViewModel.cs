@@ -207,6 +207,9 @@ namespace Ultimate_Email_Manager.ViewModels
                 cancellationTokenSource?.Dispose();
                 cancellationTokenSource = null;
 
+                // A stop during a pause also ends the pause, so the next run starts unpaused.
+                PauseSearch = false;
+                StopSearch = false;
                 Searching = false;
                 timerService.StopTimer();
                 NotifyAppButton();

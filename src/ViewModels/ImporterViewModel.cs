@@ -44,10 +44,10 @@ namespace Ultimate_Email_Manager.ViewModels
         /// </summary>
         private readonly List<string> allEmailList = [];
         /// <summary>
-        /// Database column names, read once when the view model is created; every mapping ComboBox
-        /// shares this same list as its ItemsSource.
+        /// Database column names, read when the view model is created and again after a column is
+        /// added; the mapping ComboBoxes built for a file share this list as their ItemsSource.
         /// </summary>
-        private readonly List<string> databaseColumns = ManageDatabase.GetTableSchemaToList(false);
+        private List<string> databaseColumns = ManageDatabase.GetTableSchemaToList(false);
         private readonly FileAndFolderService fileAndFolderService = new();
         private readonly ImporterFunctions importerFunctions;
         /// <summary>
@@ -206,6 +206,7 @@ namespace Ultimate_Email_Manager.ViewModels
                 if (ColumnName != string.Empty)
                 {
                     ManageDatabase.CreateColumn(ColumnName);
+                    databaseColumns = ManageDatabase.GetTableSchemaToList(false);
                     ColumnNameVisibility = Visibility.Collapsed;
                     AddSpecialColumn = "Add Special Column";
                     return;
@@ -245,13 +246,13 @@ namespace Ultimate_Email_Manager.ViewModels
                     try
                     {
                         // Overwrite is true, so an existing file at the chosen path is replaced; a
-                        // failed copy is only logged and shows the user no message.
+                        // failed copy is logged and shown to the user.
                         File.Copy(sampleFilePath, destinationPath, true);
                         CustomDialogService.ShowMessage("Sample file downloaded successfully.");
                     }
                     catch (Exception ex)
                     {
-                        ErrorLogger.LogError(ex);
+                        ErrorLogger.KnownErrorAndLogError("An error occurred while saving the sample file", ex);
                     }
                 }
             }
@@ -354,19 +355,13 @@ namespace Ultimate_Email_Manager.ViewModels
                 ErrorLogger.LogError(ex);
                 CustomDialogService.ShowMessage("An error occurred while stopping the email sending process.");
             }
-            finally
-            {
-                // StopImport is reset before this method returns, so it is true only while the
-                // steps above run.
-                StopImport = false; // Reset stop flag
-            }
         }
 
         public void TagNoButton()
         {
-            // Completing the source resumes StartImportButtonAsync past its await. The bool is not
-            // read there, so Yes and No both let the import continue; they differ only in that Yes
-            // is enabled just when a tag has been typed.
+            // Completing the source resumes StartImportButtonAsync past its await. Yes and No both
+            // let the import continue; No imports without the typed tag, and Yes is enabled just
+            // when a tag has been typed.
             tagCompletionSource?.SetResult(false);
         }
 
@@ -578,6 +573,7 @@ namespace Ultimate_Email_Manager.ViewModels
                 // Step 1: Validate column mappings
                 var mappings = new Dictionary<string, string>();
                 var hasEmailTag = false;
+                var useCustomTag = true;
                 // Builds a map from file header text to the chosen database column. Panels with no
                 // selection are left out, and a repeated header name keeps the last choice.
                 foreach (var element in CsvHeaderValue)
@@ -627,7 +623,7 @@ namespace Ultimate_Email_Manager.ViewModels
                     tagCompletionSource = new TaskCompletionSource<bool>();
 
                     // Wait for the user's response
-                    await tagCompletionSource.Task;
+                    useCustomTag = await tagCompletionSource.Task;
 
                     AddTag = false; // Close the tagging UI
                     CustomTagVisibility = Visibility.Collapsed;
@@ -635,12 +631,16 @@ namespace Ultimate_Email_Manager.ViewModels
 
                 // Step 2: Initialize import state
                 IsImporting = true;
-                // The counters are zeroed before the timer starts and before any worker task can
-                // report, so progress from a previous run does not leak into this one.
+                // The counters, the stop flag and the new-email bag are reset before the timer
+                // starts and before any worker task can report, so a previous run does not leak
+                // into this one.
                 BadEmail = 0;
                 NewEmailCount = 0;
                 Counter = 0;
                 TotalEmail = 0;
+                StopImport = false;
+                newEmailList.Clear();
+                LoadInitialContent();
                 timerService.StartTimer();
 
                 // A fresh source is created for each run, and the token is copied to a local so
@@ -676,7 +676,7 @@ namespace Ultimate_Email_Manager.ViewModels
                 }
 
                 // Step 4: Import data with semaphore (handle async operations with cancellation)
-                await Task.Run(() => importerFunctions.ImportToDbWithSemaphoreAsync(allEmailList,CustomTagTextBox, cancellationToken, 100), cancellationToken);
+                await Task.Run(() => importerFunctions.ImportToDbWithSemaphoreAsync(allEmailList, useCustomTag ? CustomTagTextBox : null, cancellationToken, 100), cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -719,6 +719,9 @@ namespace Ultimate_Email_Manager.ViewModels
             ((RelayCommand)PauseImportCommand).NotifyCanExecuteChanged();
             ((RelayCommand)StopImportCommand).NotifyCanExecuteChanged();
             ((AsyncRelayCommand)StartImportCommand).NotifyCanExecuteChanged();
+            ((RelayCommand)SelectFileCommand).NotifyCanExecuteChanged();
+            ((RelayCommand)SaveNewEmailCommand).NotifyCanExecuteChanged();
+            ((RelayCommand)AddColumnToTableCommand).NotifyCanExecuteChanged();
         }
 
         partial void OnPauseImportChanged(bool oldValue, bool newValue)

@@ -76,38 +76,45 @@ public partial class SplitterViewModel : ObservableObject, ISaveDefaultData
 
         var saveFolder = dialog.SelectedPath;
 
-        await Task.Run(() =>
+        try
         {
-            int fileNumber = 1;
-            string header = string.Empty;
-
-            using var reader = new StreamReader(FileOrFolderLocation);
-
-            // Reading the header here removes it from the data rows. On an empty file ReadLine
-            // gives null, which the IsNullOrEmpty check below handles.
-            if (FirstRowContainHeader) header = reader.ReadLine();
-
-            // EndOfStream is checked before a writer is opened, so no empty trailing part is
-            // created.
-            while (!reader.EndOfStream)
+            await Task.Run(() =>
             {
-                // For list.csv the parts are list_0001.csv, list_0002.csv and so on. With 250 data
-                // lines and NumberOfRow 100, the parts hold 100, 100 and 50 lines.
-                using var writer = new StreamWriter(Path.Combine(saveFolder, $"{Path.GetFileNameWithoutExtension(FileOrFolderLocation)}_{fileNumber:D4}{Path.GetExtension(FileOrFolderLocation)}"));
-                if (!string.IsNullOrEmpty(header) && IncludeFirstRowCheckMark)
-                    writer.WriteLine(header);
+                int fileNumber = 1;
+                string header = string.Empty;
 
-                for (int i = 0; i < NumberOfRow && !reader.EndOfStream; i++)
+                using var reader = new StreamReader(FileOrFolderLocation);
+
+                // Reading the header here removes it from the data rows. On an empty file ReadLine
+                // gives null, which the IsNullOrEmpty check below handles.
+                if (FirstRowContainHeader) header = reader.ReadLine();
+
+                // EndOfStream is checked before a writer is opened, so no empty trailing part is
+                // created.
+                while (!reader.EndOfStream)
                 {
-                    var line = reader.ReadLine();
-                    if (line != null)
-                        writer.WriteLine(line);
-                }
-                fileNumber++;
-            }
-        });
+                    // For list.csv the parts are list_0001.csv, list_0002.csv and so on. With 250 data
+                    // lines and NumberOfRow 100, the parts hold 100, 100 and 50 lines.
+                    using var writer = new StreamWriter(Path.Combine(saveFolder, $"{Path.GetFileNameWithoutExtension(FileOrFolderLocation)}_{fileNumber:D4}{Path.GetExtension(FileOrFolderLocation)}"));
+                    if (!string.IsNullOrEmpty(header) && IncludeFirstRowCheckMark)
+                        writer.WriteLine(header);
 
-        CustomDialogService.ShowMessage($"CSV file has been split successfully!");
+                    for (int i = 0; i < NumberOfRow && !reader.EndOfStream; i++)
+                    {
+                        var line = reader.ReadLine();
+                        if (line != null)
+                            writer.WriteLine(line);
+                    }
+                    fileNumber++;
+                }
+            });
+
+            CustomDialogService.ShowMessage($"CSV file has been split successfully!");
+        }
+        catch (Exception ex)
+        {
+            ErrorLogger.KnownErrorAndLogError("An error occurred while splitting the file", ex);
+        }
     }
 
 

@@ -69,12 +69,12 @@ namespace Ultimate_Email_Manager.ViewModels
 
         public VerifierViewModel()
         {
-            SelectFileCommand = new RelayCommand(SelectFile);
-            SelectFromDatabaseCommand = new RelayCommand(SelectFromDatabasePopUp);
+            SelectFileCommand = new RelayCommand(SelectFile, CanChangeList);
+            SelectFromDatabaseCommand = new RelayCommand(SelectFromDatabasePopUp, CanChangeList);
             StartVerifierCommand = new AsyncRelayCommand(StartVerifierAsync, CanStart);
             PauseVerifierCommand = new RelayCommand(PauseButton, CanPause);
             StopVerifierCommand = new RelayCommand(StopButton, CanStop);
-            ClearVerifierCommand = new RelayCommand(ClearVerifier);
+            ClearVerifierCommand = new RelayCommand(ClearVerifier, CanChangeList);
             SaveToFileCommand = new AsyncRelayCommand(ExportEmail, CanSave);
             SettingsPopupCommand = new RelayCommand(SettingsPopup);
 
@@ -150,6 +150,14 @@ namespace Ultimate_Email_Manager.ViewModels
             return !Verifying && VerifiedDataItems.Count > 0;
         }
 
+        /// <summary>
+        /// The workers index the list, so it is not loaded or cleared while they run.
+        /// </summary>
+        private bool CanChangeList()
+        {
+            return !Verifying;
+        }
+
         private bool CanStop()
         {
             return Verifying;
@@ -202,6 +210,8 @@ namespace Ultimate_Email_Manager.ViewModels
                 // 8 processors with 500 emails gives min(32, 500) = 32, and 10 emails gives 10.
                 var maxThreads = Math.Min(Environment.ProcessorCount * 4, TotalEmail);
                 Counter = 0;
+                ValidEmail = 0;
+                InvalidEmail = 0;
                 if (VerifiedDataItems.Count > 0)
                 {
                     // Each index from 0 to TotalEmail - 1 is handed to one worker. Cancelling the
@@ -230,6 +240,8 @@ namespace Ultimate_Email_Manager.ViewModels
             {
                 // Always restores the idle state, whatever way the run ended, and releases the
                 // token source so Stop has nothing left to cancel.
+                // A stop during a pause also ends the pause, so the next run does not wait.
+                PauseVerifier = false;
                 Verifying = false;
                 NotifyAppButton();
                 timerService.StopTimer();
@@ -274,9 +286,9 @@ namespace Ultimate_Email_Manager.ViewModels
 
         private void UpdateVerificationResults(int index, string email, int statusCode, string server, string verifierResponses)
         {
-            // Matches by address rather than by index. A new row numbered index + 1 is added only
-            // when no item has this address.
-            var existingItem = VerifiedDataItems.FirstOrDefault(item => item.Email == email);
+            // The row at the worker's index is updated, so a repeated address updates each of its
+            // rows. A new row numbered index + 1 is added only when that row is not this address.
+            var existingItem = VerifiedDataItems.ElementAtOrDefault(index) is { } item && item.Email == email ? item : null;
             if (existingItem != null)
             {
                 existingItem.VerifierCode = statusCode;
@@ -314,54 +326,61 @@ namespace Ultimate_Email_Manager.ViewModels
 
         private void SelectFile()
         {
-            FileOrFolderLocation = fileAndFolderService.AllFileSelector();
-            // An empty path means the picker was cancelled, and the current list is kept.
-            if (string.IsNullOrWhiteSpace(FileOrFolderLocation)) return;
-            VerifiedDataItems.Clear();
-            TotalEmail = 0;
-
-            using var reader = new StreamReader(FileOrFolderLocation);
-            using var csvReader = new CsvHelper.CsvReader(reader, System.Globalization.CultureInfo.InvariantCulture, false);
-            // The first record is always treated as the header, so the addresses start on the
-            // second line.
-            csvReader.Read();
-            csvReader.ReadHeader();
-            // Takes the first column whose name contains "email" in any case, e.g. header
-            // "Name,EmailAddress" gives index 1.
-            var emailIndex = Array.FindIndex(csvReader.Context.Reader?.HeaderRecord!, column => column.ToLower().Contains("email"));
-
-            if (emailIndex == -1)
+            try
             {
-                // With no email column, a multi-column file is rejected. A single-column file
-                // continues, and every row then uses field 0.
-                if (csvReader.Parser.Record?.Length > 1)
+                FileOrFolderLocation = fileAndFolderService.AllFileSelector();
+                // An empty path means the picker was cancelled, and the current list is kept.
+                if (string.IsNullOrWhiteSpace(FileOrFolderLocation)) return;
+                VerifiedDataItems.Clear();
+                TotalEmail = 0;
+
+                using var reader = new StreamReader(FileOrFolderLocation);
+                using var csvReader = new CsvHelper.CsvReader(reader, System.Globalization.CultureInfo.InvariantCulture, false);
+                // The first record is always treated as the header, so the addresses start on the
+                // second line.
+                csvReader.Read();
+                csvReader.ReadHeader();
+                // Takes the first column whose name contains "email" in any case, e.g. header
+                // "Name,EmailAddress" gives index 1.
+                var emailIndex = Array.FindIndex(csvReader.Context.Reader?.HeaderRecord!, column => column.ToLower().Contains("email"));
+
+                if (emailIndex == -1)
                 {
-                    CustomDialogService.ShowMessage("Email column not found in the CSV file.");
-                    return;
+                    // With no email column, a multi-column file is rejected. A single-column file
+                    // continues, and every row then uses field 0.
+                    if (csvReader.Parser.Record?.Length > 1)
+                    {
+                        CustomDialogService.ShowMessage("Email column not found in the CSV file.");
+                        return;
+                    }
                 }
-            }
-            int i = 1;
-            while (csvReader.Read())
-            {
-                // Rows with one field use field 0 and all others use the found column, so a
-                // one-field row in a multi-column file still loads.
-                var email = csvReader.Parser.Record?.Length == 1 ? csvReader.GetField<string>(0) : csvReader.GetField<string>(emailIndex);
-                VerifiedDataItems.Add(new VerifierModel
+                int i = 1;
+                while (csvReader.Read())
                 {
-                    No = i++,
-                    Email = email,
-                    VerifierCode = 0,
-                    VerifierValidity = "Pending",
-                    VerifierServer = "Unknown",
-                    VerifierResponses = ""
-                });
-                // TotalEmail tracks the rows added, and StartVerifierAsync uses it as the index
-                // range.
-                TotalEmail++;
-            }
+                    // Rows with one field use field 0 and all others use the found column, so a
+                    // one-field row in a multi-column file still loads.
+                    var email = csvReader.Parser.Record?.Length == 1 ? csvReader.GetField<string>(0) : csvReader.GetField<string>(emailIndex);
+                    VerifiedDataItems.Add(new VerifierModel
+                    {
+                        No = i++,
+                        Email = email,
+                        VerifierCode = 0,
+                        VerifierValidity = "Pending",
+                        VerifierServer = "Unknown",
+                        VerifierResponses = ""
+                    });
+                    // TotalEmail tracks the rows added, and StartVerifierAsync uses it as the index
+                    // range.
+                    TotalEmail++;
+                }
 
-            ProcessTime = "0 seconds";
-            NotifyAppButton();
+                ProcessTime = "0 seconds";
+                NotifyAppButton();
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.KnownErrorAndLogError("An error occurred while reading the file", ex);
+            }
         }
 
         private void SelectFromDatabasePopUp()

@@ -130,7 +130,7 @@ internal class ManageDatabase : IDisposable
 
         var updateBuilder = new StringBuilder("UPDATE Email_Data SET ");
         foreach (var column in columnAndValue.Keys)
-            updateBuilder.Append($"{column} = @{column},");
+            updateBuilder.Append($"\"{column}\" = @{column},");
 
         // The early return guarantees at least one "col = @col," segment, so the last character is
         // always a comma.
@@ -431,55 +431,60 @@ internal class ManageDatabase : IDisposable
 
 
             // One open connection is cached per target shard and reused for all rows bound for
-            // that shard until the loop ends.
-            while (await reader.ReadAsync())
+            // that shard until the loop ends; they are closed even when a row fails.
+            try
             {
-                // Extract values from old row.
-                var email = reader["Email"].ToString();
-                var globalId = Convert.ToInt32(reader["Email_Id"]);
-                var dbName = CreateDatabase.GetShardDatabaseName(email);
-                
-                // Determine target shard (no need to add the extension since already included)
-                var targetDbPath = Path.Combine(StorageFolder.AppdataFolder, dbName);
-                var targetConnString = $"Data Source={targetDbPath};Version=3;Pooling=True;";
-
-                // Get or create connection
-                if (!connections.ContainsKey(dbName))
+                while (await reader.ReadAsync())
                 {
-                    var newConn = new SQLiteConnection(targetConnString);
-                    await newConn.OpenAsync();
-                    connections[dbName] = newConn;
+                    // Extract values from old row.
+                    var email = reader["Email"].ToString();
+                    var globalId = Convert.ToInt32(reader["Email_Id"]);
+                    var dbName = CreateDatabase.GetShardDatabaseName(email);
 
-                    if (!insertCommands.ContainsKey(dbName))
+                    // Determine target shard (no need to add the extension since already included)
+                    var targetDbPath = Path.Combine(StorageFolder.AppdataFolder, dbName);
+                    var targetConnString = $"Data Source={targetDbPath};Version=3;Pooling=True;";
+
+                    // Get or create connection
+                    if (!connections.ContainsKey(dbName))
                     {
-                        // The column list comes from the old table, so the same statement text is
-                        // used for every shard. INSERT OR IGNORE skips rows that break a target
-                        // constraint instead of failing the whole move.
-                        var columns = GetColumnNames(oldConn, "Email_Data");
-                        var columnList = string.Join(", ", columns);
-                        var parameterPlaceholders = string.Join(", ", columns.Select(c => "@" + c));
+                        var newConn = new SQLiteConnection(targetConnString);
+                        await newConn.OpenAsync();
+                        connections[dbName] = newConn;
 
-                        insertCommands[dbName] = $@"
-                        INSERT OR IGNORE INTO Email_Data ({columnList})
-                        VALUES ({parameterPlaceholders});";
+                        if (!insertCommands.ContainsKey(dbName))
+                        {
+                            // The column list comes from the old table, so the same statement text is
+                            // used for every shard. INSERT OR IGNORE skips rows that break a target
+                            // constraint instead of failing the whole move.
+                            var columns = GetColumnNames(oldConn, "Email_Data");
+                            var columnList = string.Join(", ", columns.Select(c => $"\"{c}\""));
+                            var parameterPlaceholders = string.Join(", ", columns.Select(c => "@" + c));
+
+                            insertCommands[dbName] = $@"
+                            INSERT OR IGNORE INTO Email_Data ({columnList})
+                            VALUES ({parameterPlaceholders});";
+                        }
                     }
+
+                    var conn = connections[dbName];
+                    await using var insertCmd = new SQLiteCommand(insertCommands[dbName], conn);
+
+                    // Each parameter is bound to the current row's raw value, so the column types from
+                    // the old file carry over.
+                    foreach (var col in GetColumnNames(oldConn, "Email_Data"))
+                        insertCmd.Parameters.AddWithValue("@" + col, reader[col]);
+
+                    await insertCmd.ExecuteNonQueryAsync();
                 }
-
-                var conn = connections[dbName];
-                await using var insertCmd = new SQLiteCommand(insertCommands[dbName], conn);
-
-                // Each parameter is bound to the current row's raw value, so the column types from
-                // the old file carry over.
-                foreach (var col in GetColumnNames(oldConn, "Email_Data"))
-                    insertCmd.Parameters.AddWithValue("@" + col, reader[col]);
-
-                await insertCmd.ExecuteNonQueryAsync();
             }
-
-            foreach (var newConn in connections.Values)
+            finally
             {
-                await newConn.CloseAsync();  // Close connections after all data is moved
-                newConn.Dispose();           // Dispose them to release unmanaged resources
+                foreach (var newConn in connections.Values)
+                {
+                    await newConn.CloseAsync();  // Close connections after all data is moved
+                    newConn.Dispose();           // Dispose them to release unmanaged resources
+                }
             }
             
             oldConn.Close();

@@ -21,6 +21,11 @@ namespace Ultimate_Email_Manager.Services.EmailExtractorFunctions
             [HeaderId.From, HeaderId.Sender, HeaderId.ReplyTo, HeaderId.To, HeaderId.Cc, HeaderId.Bcc];
 
         private readonly IEmailInboxGetterServiceContract contract;
+        /// <summary>
+        /// The screen searches its accounts at once; the lock keeps its counters from losing
+        /// increments.
+        /// </summary>
+        private readonly object reportLock = new();
 
         public SearchAccountService(IEmailInboxGetterServiceContract contract)
         {
@@ -97,9 +102,12 @@ namespace Ultimate_Email_Manager.Services.EmailExtractorFunctions
         private void Report(List<string> addresses, HashSet<string> reported, string server)
         {
             var newAddresses = addresses.Where(reported.Add).ToList();
-            if (newAddresses.Count > 0)
-                contract.ServerHasEmail(newAddresses, server);
-            contract.IncrementNumberOfInboxSearched();
+            lock (reportLock)
+            {
+                if (newAddresses.Count > 0)
+                    contract.ServerHasEmail(newAddresses, server);
+                contract.IncrementNumberOfInboxSearched();
+            }
         }
     }
 }
