@@ -25,16 +25,16 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
             {
                 // When no app-data folder is set, nothing is created and this method assigns no
                 // connection strings.
-                if (Ultimate_Email_Manager.Services.GeneralFunctions.StorageFolder.AppdataFolder == null) return;
+                if (StorageFolder.AppdataFolder == null) return;
 
                 // Paths and connections
                 string domainDatabasePath = Path.Combine(
-                    Ultimate_Email_Manager.Services.GeneralFunctions.StorageFolder.AppdataFolder,
+                    StorageFolder.AppdataFolder,
                     "domain_database.db"
                 );
 
                 string settingDatabasePath = Path.Combine(
-                    Ultimate_Email_Manager.Services.GeneralFunctions.StorageFolder.AppdataFolder,
+                    StorageFolder.AppdataFolder,
                     "default_database.db"
                 );
 
@@ -43,14 +43,14 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
                 if (!File.Exists(settingDatabasePath)) SQLiteConnection.CreateFile(settingDatabasePath);
 
                 // Store the connection strings - Domain and Setting
-                Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.DomainConnectionString = $"Data Source={domainDatabasePath};Version=3;Pooling=True;";
+                DatabaseConnection.DomainConnectionString = $"Data Source={domainDatabasePath};Version=3;Pooling=True;";
                 // Both strings must be assigned before CreateDomainDatabase and
                 // CreateSettingDatabase run, since those methods open connections from these
                 // static values.
-                Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.SettingConnectionString = $"Data Source={settingDatabasePath};Version=3;Pooling=True;";
+                DatabaseConnection.SettingConnectionString = $"Data Source={settingDatabasePath};Version=3;Pooling=True;";
 
                 // Create email databases only if they don't exist
-                for (int i = 1; i <= Ultimate_Email_Manager.Services.GeneralFunctions.StorageFolder.TotalDatabaseShard; i++)
+                for (int i = 1; i <= StorageFolder.TotalDatabaseShard; i++)
                 {
                     // Shards are numbered from 1 to TotalDatabaseShard to match the shardIndex + 1
                     // naming in GetShardDatabaseName. With a total of 4, the files are
@@ -63,15 +63,15 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
                 CreateSettingDatabase();
 
                 // Configure database settings for performance
-                ConfigureDatabaseSettings(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.DomainConnectionString);
+                ConfigureDatabaseSettings(DatabaseConnection.DomainConnectionString);
                 // The shards were already tuned inside CreateShardDatabase, so only the two shared
                 // databases are configured here.
-                ConfigureDatabaseSettings(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.SettingConnectionString);
+                ConfigureDatabaseSettings(DatabaseConnection.SettingConnectionString);
             }
             catch (Exception ex)
             {
                 // Errors are logged and then rethrown, so a failed setup stops the caller.
-                Ultimate_Email_Manager.Services.GeneralFunctions.ErrorLogger.LogError(ex);
+                ErrorLogger.LogError(ex);
                 throw;
             }
         }
@@ -120,7 +120,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
             }
             catch (Exception ex)
             {
-                Ultimate_Email_Manager.Services.GeneralFunctions.ErrorLogger.LogError(ex);
+                ErrorLogger.LogError(ex);
                 throw;
             }
         }
@@ -130,7 +130,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         {
             try
             {
-                using (SQLiteConnection connection = new SQLiteConnection(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.DomainConnectionString))
+                using (SQLiteConnection connection = new SQLiteConnection(DatabaseConnection.DomainConnectionString))
                 {
                     connection.Open();
                     using (SQLiteCommand command = new SQLiteCommand(connection))
@@ -155,7 +155,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
             }
             catch (Exception ex)
             {
-                Ultimate_Email_Manager.Services.GeneralFunctions.ErrorLogger.LogError(ex);
+                ErrorLogger.LogError(ex);
                 throw;
             }
         }
@@ -165,7 +165,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         {
             try
             {
-                using (SQLiteConnection connection = new SQLiteConnection(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.SettingConnectionString))
+                using (SQLiteConnection connection = new SQLiteConnection(DatabaseConnection.SettingConnectionString))
                 {
                     connection.Open();
                     using (SQLiteCommand command = new SQLiteCommand(connection))
@@ -183,7 +183,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
             }
             catch (Exception ex)
             {
-                Ultimate_Email_Manager.Services.GeneralFunctions.ErrorLogger.LogError(ex);
+                ErrorLogger.LogError(ex);
                 throw;
             }
         }
@@ -211,7 +211,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
             }
             catch (Exception ex)
             {
-                Ultimate_Email_Manager.Services.GeneralFunctions.ErrorLogger.LogError(ex);
+                ErrorLogger.LogError(ex);
                 throw;
             }
         }
@@ -230,7 +230,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
             {
                 byte[] hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(email));
                 int shardIndex = Math.Abs(BitConverter.ToInt32(hashBytes, 0)) %
-                                Ultimate_Email_Manager.Services.GeneralFunctions.StorageFolder.TotalDatabaseShard;
+                                StorageFolder.TotalDatabaseShard;
                 return $"email_database_{shardIndex + 1}.db";
             }
         }
@@ -242,10 +242,10 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         /// </summary>
         internal static void CreateShardDatabase(string databaseName)
         {
-            if (Ultimate_Email_Manager.Services.GeneralFunctions.StorageFolder.AppdataFolder == null) return;
+            if (StorageFolder.AppdataFolder == null) return;
 
             string dbPath = Path.Combine(
-                Ultimate_Email_Manager.Services.GeneralFunctions.StorageFolder.AppdataFolder,
+                StorageFolder.AppdataFolder,
                 databaseName
             );
 

@@ -20,7 +20,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         {
             try
             {
-                using (SQLiteConnection connection = new SQLiteConnection(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.DomainConnectionString))
+                using (SQLiteConnection connection = new SQLiteConnection(DatabaseConnection.DomainConnectionString))
                 {
                     connection.Open();
                     using (SQLiteCommand command = new SQLiteCommand(connection))
@@ -40,7 +40,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
                     }
                 }
             }
-            catch (Exception ex) { Ultimate_Email_Manager.Services.GeneralFunctions.ErrorLogger.LogError(ex); }
+            catch (Exception ex) { ErrorLogger.LogError(ex); }
             return (string.Empty, string.Empty);
         }
 
@@ -49,7 +49,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         {
             try
             {
-                using (SQLiteConnection connection = new SQLiteConnection(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.DomainConnectionString))
+                using (SQLiteConnection connection = new SQLiteConnection(DatabaseConnection.DomainConnectionString))
                 {
                     connection.Open();
                     using (SQLiteCommand command = new SQLiteCommand(connection))
@@ -69,7 +69,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
                     }
                 }
             }
-            catch (Exception ex) { Ultimate_Email_Manager.Services.GeneralFunctions.ErrorLogger.LogError(ex); }
+            catch (Exception ex) { ErrorLogger.LogError(ex); }
             return (0, string.Empty);
         }
 
@@ -78,7 +78,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         {
             try
             {
-                using (SQLiteConnection connection = new SQLiteConnection(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.DomainConnectionString))
+                using (SQLiteConnection connection = new SQLiteConnection(DatabaseConnection.DomainConnectionString))
                 {
                     connection.Open();
 
@@ -120,7 +120,7 @@ namespace Ultimate_Email_Manager.Services.DatabaseFunctions
         {
             try
             {
-                using (SQLiteConnection connection = new SQLiteConnection(Ultimate_Email_Manager.Services.GeneralFunctions.DatabaseConnection.DomainConnectionString))
+                using (SQLiteConnection connection = new SQLiteConnection(DatabaseConnection.DomainConnectionString))
                 {
                     connection.Open();
 

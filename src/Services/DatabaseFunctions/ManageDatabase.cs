@@ -28,7 +28,7 @@ internal class ManageDatabase : IDisposable
     /// Holds the last id handed out. For example, if the highest Email_Id in the shards is 10, the
     /// first new address gets id 11.
     /// </summary>
-    private int nextUserId = 0; // Declare the variable
+    private int lastEmailId = 0;
 
     public ManageDatabase()
     {
@@ -41,7 +41,7 @@ internal class ManageDatabase : IDisposable
         syncCmd.ExecuteNonQuery();
 
         // Opens every shard file, so the first access to Instance pays for a full scan.
-        nextUserId = GetHighestEmailId(); // Initialize with the highest id in use
+        lastEmailId = GetHighestEmailId(); // Initialize with the highest id in use
     }
 
     public static ManageDatabase Instance => instance.Value;
@@ -66,7 +66,7 @@ internal class ManageDatabase : IDisposable
     public int GetNextGlobalEmailId()
     {
         // Use Interlocked to safely increment and return the new ID:
-        return Interlocked.Increment(ref nextUserId);
+        return Interlocked.Increment(ref lastEmailId);
     }
     
 
@@ -80,8 +80,8 @@ internal class ManageDatabase : IDisposable
         if (!EmailService.IsEmailValid(email))
             throw new ArgumentException("Email is not valid.", nameof(email));
 
-        var nextShardDatabaseName = CreateDatabase.GetShardDatabaseName(email);
-        var shardDatabasePath = Path.Combine(StorageFolder.AppdataFolder, nextShardDatabaseName);
+        var shardDatabaseName = CreateDatabase.GetShardDatabaseName(email);
+        var shardDatabasePath = Path.Combine(StorageFolder.AppdataFolder, shardDatabaseName);
 
         await using var conn = new SQLiteConnection($"Data Source={shardDatabasePath};Version=3;Pooling=True;");
         conn.Open();
@@ -138,20 +138,13 @@ internal class ManageDatabase : IDisposable
         updateBuilder.Append(" WHERE Email = @Email;");
 
 
-        var updateValueCmd = new SQLiteCommand(updateBuilder.ToString(), conn);
+        using var updateValueCmd = new SQLiteCommand(updateBuilder.ToString(), conn);
 
-        try
-        {
-            foreach (var column in columnAndValue)
-                updateValueCmd.Parameters.AddWithValue($"@{column.Key}", column.Value);
+        foreach (var column in columnAndValue)
+            updateValueCmd.Parameters.AddWithValue($"@{column.Key}", column.Value);
 
-            updateValueCmd.Parameters.AddWithValue("@Email", email);
-            updateValueCmd.ExecuteNonQuery();
-        }
-        finally
-        {
-            updateValueCmd?.Dispose();
-        }
+        updateValueCmd.Parameters.AddWithValue("@Email", email);
+        updateValueCmd.ExecuteNonQuery();
     }
 
     /// <summary>
@@ -293,8 +286,7 @@ internal class ManageDatabase : IDisposable
         using var command = new SQLiteCommand(query, conn);
         command.Parameters.AddWithValue("@Email", email);
 
-        object? result = command.ExecuteScalar();
-        return result != null;
+        return command.ExecuteScalar() != null;
     }
 
     /// <summary>
@@ -311,8 +303,8 @@ internal class ManageDatabase : IDisposable
         if (columnAndValue != null && columnAndValue.Keys.Any(k => !IsValidColumnName(k)))
             throw new ArgumentException("Invalid column name.", nameof(columnAndValue));
 
-        var nextShardDatabaseName = CreateDatabase.GetShardDatabaseName(email);
-        var shardDatabasePath = Path.Combine(StorageFolder.AppdataFolder, nextShardDatabaseName);
+        var shardDatabaseName = CreateDatabase.GetShardDatabaseName(email);
+        var shardDatabasePath = Path.Combine(StorageFolder.AppdataFolder, shardDatabaseName);
 
         // Open connection to the appropriate shard.
         var connectionString = $"Data Source={shardDatabasePath};Version=3;Pooling=True;";
@@ -329,7 +321,7 @@ internal class ManageDatabase : IDisposable
         {
             try
             {
-                // Build an insert query using the explicit Global_ID.
+                // Build an insert query using the explicit Email_Id.
                 var insertQueryBuilder =
                     new StringBuilder(
                         $@"
@@ -349,7 +341,7 @@ internal class ManageDatabase : IDisposable
                 insertQueryBuilder.Append(");");
 
                 using var manageEmailDataCmd = new SQLiteCommand(insertQueryBuilder.ToString(), conn, transaction);
-                // Set the Global_ID explicitly.
+                // Set the Email_Id explicitly.
                 manageEmailDataCmd.Parameters.AddWithValue("@Email_Id", globalEmailId);
                 manageEmailDataCmd.Parameters.AddWithValue("@Email", email);
                 manageEmailDataCmd.Parameters.AddWithValue("@CustomTag", (object?)customTag ?? DBNull.Value);
@@ -409,7 +401,7 @@ internal class ManageDatabase : IDisposable
     {
         try
         {
-            var documentUltimateEmailManager = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Ultimate Email Manager");
+            var documentUltimateEmailManager = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Ultimate Email Manager");
             var oldDbPath = Path.Combine(documentUltimateEmailManager, "email_database.db");
             if (!File.Exists(oldDbPath))
             {
@@ -515,7 +507,7 @@ internal class ManageDatabase : IDisposable
     /// </summary>
     public static async Task DeleteFolderWithRetry()
     {
-        var documentFolder = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Ultimate Email Manager");
+        var documentFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Ultimate Email Manager");
         for (var i = 0; i < 5; i++) // Retry up to 5 times
             try
             {
