@@ -31,7 +31,7 @@ namespace Ultimate_Email_Manager.ViewModels
         /// Serves only as the lock object in UpdateCounters, so parallel workers update the
         /// counters one at a time.
         /// </summary>
-        private readonly ConcurrentBag<(string, int, string)> listResult = [];
+        private readonly ConcurrentBag<(string, int, string)> countersLock = [];
         private readonly SaveToDatabaseHelper saveToDatabaseHelper = new SaveToDatabaseHelper();
 
         [ObservableProperty] private bool checkSpamTrap;
@@ -266,11 +266,11 @@ namespace Ultimate_Email_Manager.ViewModels
             var email = VerifiedDataItems[index].Email;
             var (statusCode, emailServer, verifierResponses) = await verifierFunction!.ProcessEmailAsync(email);
 
-            // A code above 5 counts as Valid: 6 gives "Valid", 5 gives "Invalid". The same
-            // threshold is used in UpdateVerificationResults and UpdateCounters.
+            // A code from DomainValid (6) up counts as Valid: 6 gives "Valid", 5 gives "Invalid". The
+            // same threshold is used in UpdateVerificationResults and UpdateCounters.
             saveToDatabaseHelper.InsertIntoVerifierData(email,
                 statusCode,
-                statusCode > 5 ? "Valid" : "Invalid",
+                statusCode >= VerifierFunction.DomainValid ? "Valid" : "Invalid",
                 emailServer,
                 verifierResponses);
 
@@ -292,7 +292,7 @@ namespace Ultimate_Email_Manager.ViewModels
             if (existingItem != null)
             {
                 existingItem.VerifierCode = statusCode;
-                existingItem.VerifierValidity = statusCode > 5 ? "Valid" : "Invalid";
+                existingItem.VerifierValidity = statusCode >= VerifierFunction.DomainValid ? "Valid" : "Invalid";
                 existingItem.VerifierServer = server;
                 existingItem.VerifierResponses = verifierResponses;
             }
@@ -304,7 +304,7 @@ namespace Ultimate_Email_Manager.ViewModels
                     Email = email,
                     VerifierCode = statusCode,
                     VerifierResponses = verifierResponses,
-                    VerifierValidity = statusCode > 5 ? "Valid" : "Invalid",
+                    VerifierValidity = statusCode >= VerifierFunction.DomainValid ? "Valid" : "Invalid",
                     VerifierServer = server
                 });
             }
@@ -316,10 +316,10 @@ namespace Ultimate_Email_Manager.ViewModels
         /// </summary>
         private void UpdateCounters(int statusCode)
         {
-            lock (listResult)
+            lock (countersLock)
             {
                 Counter++;
-                if (statusCode > 5) ValidEmail++;
+                if (statusCode >= VerifierFunction.DomainValid) ValidEmail++;
                 else InvalidEmail++;
             }
         }
