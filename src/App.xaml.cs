@@ -110,13 +110,13 @@ namespace Ultimate_Email_Manager
                 // no folder is set yet.
                 if (StorageFolder.AppdataFolder == null)
                 {
-                    string documentFolder = Path.Combine(
+                    string appDataFolder = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                         "Ultimate Email Manager");
                     try
                     {
-                        Directory.CreateDirectory(documentFolder);
-                        StorageFolder.AppdataFolder = documentFolder;
+                        Directory.CreateDirectory(appDataFolder);
+                        StorageFolder.AppdataFolder = appDataFolder;
                         ErrorLogger.CheckLogFileSize();
                     }
                     catch

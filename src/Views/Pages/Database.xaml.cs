@@ -55,7 +55,7 @@ namespace Ultimate_Email_Manager.Views.Pages
             string? columnName = checkBox.Tag?.ToString();
 
             // Find the column with the header matching the checkbox tag
-            foreach (var column in LoadDabaseTable.Columns)
+            foreach (var column in LoadDatabaseTable.Columns)
             {
                 // Only the first column whose header text matches is changed, so with duplicate
                 // names only the first column would respond.
@@ -72,7 +72,7 @@ namespace Ultimate_Email_Manager.Views.Pages
         /// </summary>
         private void ShowVisibilityCheckbox()
         {
-            foreach (var column in LoadDabaseTable.Columns)
+            foreach (var column in LoadDatabaseTable.Columns)
             {
                 if (column.Header is StackPanel panel)
                 {
@@ -99,7 +99,7 @@ namespace Ultimate_Email_Manager.Views.Pages
         {
             int visibleColumnCount = 0;
 
-            foreach (var column in LoadDabaseTable.Columns)
+            foreach (var column in LoadDatabaseTable.Columns)
             {
                 if (column.Header is StackPanel panel)
                 {
@@ -113,19 +113,19 @@ namespace Ultimate_Email_Manager.Views.Pages
                     }
                     column.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
                 }
-                if (column.Header is StackPanel columnName)
+                if (column.Header is StackPanel headerPanel)
                 {
-                    string? tag = (columnName.Children[0] as TextBlock)?.Text;
+                    string? columnName = (headerPanel.Children[0] as TextBlock)?.Text;
                     if (column.Visibility == Visibility.Visible)
                     {
                         // The saved key is the header text plus "Visibility", for example
                         // "EmailVisibility" for a column named Email. LoadColumn reads the same
                         // key.
-                        UserSaveDataService.SaveUserData(tag + "Visibility", "Visible");
+                        UserSaveDataService.SaveUserData(columnName + "Visibility", "Visible");
                     }
                     else
                     {
-                        UserSaveDataService.SaveUserData(tag + "Visibility", "Collapsed");
+                        UserSaveDataService.SaveUserData(columnName + "Visibility", "Collapsed");
                     }
                 }
             }
@@ -135,7 +135,7 @@ namespace Ultimate_Email_Manager.Views.Pages
             // nine share the width evenly.
             if (visibleColumnCount > 9)
             {
-                foreach (var column in LoadDabaseTable.Columns)
+                foreach (var column in LoadDatabaseTable.Columns)
                 {
                     column.Width = DataGridLength.Auto;
                 }
@@ -167,7 +167,7 @@ namespace Ultimate_Email_Manager.Views.Pages
 
         #region Since the column is not a trivial amount, we need to set them Manually
 
-        //Set Column for DataGridView_Dabase
+        //Set Column for LoadDatabaseTable
         #pragma warning disable CS8604 // Possible null reference argument.
         #pragma warning disable CS8600 // Converting null literal or possible null value to non-nullable type.
         public void LoadColumn()
@@ -179,7 +179,7 @@ namespace Ultimate_Email_Manager.Views.Pages
             if (tableSchema != null && tableSchema.Count > 0)
             {
                 // Clear existing columns
-                LoadDabaseTable.Columns.Clear();
+                LoadDatabaseTable.Columns.Clear();
                 int visibilityCount = 0;
 
                 foreach (var column in tableSchema)
@@ -195,13 +195,13 @@ namespace Ultimate_Email_Manager.Views.Pages
                     // Set column width to fill space evenly
                     gridColumn.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
 
-                    string visibile = UserSaveDataService.RetrieveUserData(column + "Visibility");
+                    string savedVisibility = UserSaveDataService.RetrieveUserData(column + "Visibility");
 
                     // The first four schema columns are always shown, even if their saved value is
                     // "Collapsed"; later columns are shown only when saved as "Visible". For
                     // example, with columns A to F and only F saved as Visible, A to D and F are
                     // shown and E is hidden.
-                    if (visibilityCount < 4 || visibile == "Visible")
+                    if (visibilityCount < 4 || savedVisibility == "Visible")
                     {
                         gridColumn.Visibility = Visibility.Visible; // show by default the first 4
                         visibilityCount++;
@@ -211,7 +211,7 @@ namespace Ultimate_Email_Manager.Views.Pages
                         gridColumn.Visibility = Visibility.Collapsed; // hide by default any column after
                     }
 
-                    LoadDabaseTable.Columns.Add(gridColumn);
+                    LoadDatabaseTable.Columns.Add(gridColumn);
                 }
             }
             // Runs after loading, so the visibility just applied, including the forced first four,
