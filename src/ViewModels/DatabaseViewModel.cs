@@ -26,7 +26,7 @@ public partial class DatabaseViewModel : ObservableObject, ISaveDefaultData
     /// </summary>
     [ObservableProperty] private int _currentPage = 1;
    
-    [ObservableProperty]  private bool _isLoading; // New property to track loading state
+    [ObservableProperty]  private bool _isLoading; // Tracks loading state
 
     [ObservableProperty] private DataTable  _emailsDataItems = new();
 

@@ -116,7 +116,6 @@ namespace Ultimate_Email_Manager.ViewModels
 
         private readonly SaveToDatabaseHelper saveToDatabaseHelper = new();
 
-        // Add property change handler for PauseSearch
         partial void OnPauseSearchChanged(bool oldValue, bool newValue)
         {
             // Runs whenever PauseSearch changes, so the button label and enabled states follow the
@@ -133,8 +132,6 @@ namespace Ultimate_Email_Manager.ViewModels
         {
             try
             {
-                var tempList = new List<FoundEmailModel>();
-
                 foreach (var email in emailResult)
                 {
                     Counter++;
@@ -145,7 +142,6 @@ namespace Ultimate_Email_Manager.ViewModels
                         Server = server
                     };
 
-                    tempList.Add(emailModel);
                     // Each address is written to the database right away, before it appears in the
                     // grid.
                     saveToDatabaseHelper.InsertIntoExtractorData(
@@ -386,7 +382,7 @@ namespace Ultimate_Email_Manager.ViewModels
                 timerService.ToggleTimer();
                 NotifyAppButton();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ErrorLogger.LogError(ex);
             }
@@ -442,7 +438,7 @@ namespace Ultimate_Email_Manager.ViewModels
                     NotifyAppButton();
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 ErrorLogger.LogError(ex);
             }
@@ -456,7 +452,7 @@ namespace Ultimate_Email_Manager.ViewModels
         {
             try
             {
-                this.IsSearchBodyChecked = UserSaveDataService.RetrieveUserData("emailExtractorAccountIsSearchBodyCheckedValue") == "True" ? true : false;
+                this.IsSearchBodyChecked = UserSaveDataService.RetrieveUserData("emailExtractorAccountIsSearchBodyCheckedValue") == "True";
 
             }
             catch (Exception ex)

@@ -145,7 +145,7 @@ namespace Ultimate_Email_Manager.ViewModels
                     // The bound ObservableCollection must be changed on the UI thread, so the add
                     // is posted to the dispatcher. It is not awaited, so the reporting caller
                     // continues at once.
-                    Application.Current.Dispatcher.InvokeAsync(new Action(() => ExtractorDataItems.Add(emailModel)));
+                    Application.Current.Dispatcher.InvokeAsync(() => ExtractorDataItems.Add(emailModel));
                 }
             }
         }
@@ -174,7 +174,7 @@ namespace Ultimate_Email_Manager.ViewModels
                 }
                 // The text is split on '\n' only, and empty entries are dropped, so "a\n\nb"
                 // yields two entries.
-                List<string> websiteLines = WebsiteList!.Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList<string>();
+                List<string> websiteLines = WebsiteList.Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
 
                 Searching = true;
                 NotifyAppButton();
@@ -268,7 +268,7 @@ namespace Ultimate_Email_Manager.ViewModels
         private bool CanStop() => Searching;
 
         // Save command can execute when data was found and no search is running
-        private bool CanSave() => !(ExtractorDataItems.Count == 0) && !Searching;
+        private bool CanSave() => ExtractorDataItems.Count != 0 && !Searching;
 
 
         //Paues Search button action

@@ -138,7 +138,7 @@ namespace Ultimate_Email_Manager.ViewModels
             TotalSelectedEmailCounter = dataTable.Rows.Count;
 
             // Notify
-            ((RelayCommand)ExportEmailCommand).NotifyCanExecuteChanged();
+            ExportEmailCommand.NotifyCanExecuteChanged();
         }
     }
 }

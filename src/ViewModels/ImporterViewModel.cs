@@ -570,7 +570,7 @@ namespace Ultimate_Email_Manager.ViewModels
         {
             try
             {
-                // Step 1: Validate column mappings
+                // Validate column mappings
                 var mappings = new Dictionary<string, string>();
                 var hasEmailTag = false;
                 var useCustomTag = true;
@@ -629,7 +629,7 @@ namespace Ultimate_Email_Manager.ViewModels
                     CustomTagVisibility = Visibility.Collapsed;
                 }
 
-                // Step 2: Initialize import state
+                // Initialize import state
                 IsImporting = true;
                 // The counters, the stop flag and the new-email bag are reset before the timer
                 // starts and before any worker task can report, so a previous run does not leak
@@ -648,7 +648,7 @@ namespace Ultimate_Email_Manager.ViewModels
                 cancellationTokenSource = new CancellationTokenSource();
                 var cancellationToken = cancellationTokenSource.Token;
 
-                // Step 3: Process the file and retrieve data
+                // Process the file and retrieve data
                 var fileExtension = Path.GetExtension(FileOrFolderLocation)?.ToLower();
                 switch (fileExtension)
                 {
@@ -675,7 +675,7 @@ namespace Ultimate_Email_Manager.ViewModels
                         return;
                 }
 
-                // Step 4: Import data with semaphore (handle async operations with cancellation)
+                // Import data with semaphore (handle async operations with cancellation)
                 await Task.Run(() => importerFunctions.ImportToDbWithSemaphoreAsync(allEmailList, useCustomTag ? CustomTagTextBox : null, cancellationToken, 100), cancellationToken);
             }
             catch (OperationCanceledException)
@@ -702,7 +702,7 @@ namespace Ultimate_Email_Manager.ViewModels
         /// </summary>
         partial void OnCustomTagTextBoxChanged(string? oldValue, string? newValue)
         {
-            ((RelayCommand)TagYesButtonCommand).NotifyCanExecuteChanged();
+            TagYesButtonCommand.NotifyCanExecuteChanged();
         }
 
         // Notify the commands whenever FileOrFolderLocation changes
@@ -710,18 +710,18 @@ namespace Ultimate_Email_Manager.ViewModels
         {
             // FileName receives the full selected path, not just the file name.
             FileName = newValue;
-            ((AsyncRelayCommand)StartImportCommand).NotifyCanExecuteChanged(); // Trigger command evaluation
+            StartImportCommand.NotifyCanExecuteChanged(); // Trigger command evaluation
         }
 
         // Notify the commands whenever IsImporting changes
         partial void OnIsImportingChanged(bool oldValue, bool newValue)
         {
-            ((RelayCommand)PauseImportCommand).NotifyCanExecuteChanged();
-            ((RelayCommand)StopImportCommand).NotifyCanExecuteChanged();
-            ((AsyncRelayCommand)StartImportCommand).NotifyCanExecuteChanged();
-            ((RelayCommand)SelectFileCommand).NotifyCanExecuteChanged();
-            ((RelayCommand)SaveNewEmailCommand).NotifyCanExecuteChanged();
-            ((RelayCommand)AddColumnToTableCommand).NotifyCanExecuteChanged();
+            PauseImportCommand.NotifyCanExecuteChanged();
+            StopImportCommand.NotifyCanExecuteChanged();
+            StartImportCommand.NotifyCanExecuteChanged();
+            SelectFileCommand.NotifyCanExecuteChanged();
+            SaveNewEmailCommand.NotifyCanExecuteChanged();
+            AddColumnToTableCommand.NotifyCanExecuteChanged();
         }
 
         partial void OnPauseImportChanged(bool oldValue, bool newValue)

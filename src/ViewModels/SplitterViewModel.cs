@@ -66,7 +66,7 @@ public partial class SplitterViewModel : ObservableObject, ISaveDefaultData
         // a message.
         if (string.IsNullOrEmpty(FileOrFolderLocation) || NumberOfRow <= 0)
         {
-            CustomDialogService.ShowMessage($"Please select a CSV file and specify the number of rows per file.");
+            CustomDialogService.ShowMessage("Please select a CSV file and specify the number of rows per file.");
             return;
         }
 
@@ -109,7 +109,7 @@ public partial class SplitterViewModel : ObservableObject, ISaveDefaultData
                 }
             });
 
-            CustomDialogService.ShowMessage($"CSV file has been split successfully!");
+            CustomDialogService.ShowMessage("CSV file has been split successfully!");
         }
         catch (Exception ex)
         {

@@ -172,7 +172,7 @@ namespace Ultimate_Email_Manager.ViewModels.Dialogs
         private void OnSelect()
         {
             // Validate inputs
-            if (selectFromText <= 0 || selectToText <= 0)
+            if (SelectFromText <= 0 || SelectToText <= 0)
             {
                 // Bounds of zero or less are treated as empty fields. The dialog stays open so
                 // they can be corrected.

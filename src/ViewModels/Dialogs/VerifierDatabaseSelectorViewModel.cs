@@ -168,7 +168,7 @@ namespace Ultimate_Email_Manager.ViewModels.Dialogs
         private void OnSelect()
         {
             // Validate inputs
-            if (selectFromText <= 0 || selectToText <= 0)
+            if (SelectFromText <= 0 || SelectToText <= 0)
             {
                 // Bounds of zero or less count as unfilled. The message leaves the dialog open for
                 // another try.

@@ -118,7 +118,7 @@ namespace Ultimate_Email_Manager.ViewModels.Dialogs
             SmtpServer = string.IsNullOrEmpty(smtpServerData) ? "host.email.com" : smtpServerData;
 
             var smtpPortData = UserSaveDataService.RetrieveUserData("verifierSettingsSmtpPortValue");
-            SmtpPort = int.TryParse(smtpPortData, out var smptPortParsedValue) ? smptPortParsedValue : 465;
+            SmtpPort = int.TryParse(smtpPortData, out var smtpPortParsedValue) ? smtpPortParsedValue : 465;
 
             var smtpUsernameData = UserSaveDataService.RetrieveUserData("verifierSettingsSmtpUsernameValue");
             SmtpUsername = string.IsNullOrEmpty(smtpUsernameData) ? "sample@email.com" : smtpUsernameData;
